@@ -1,0 +1,7 @@
+namespace PlatformNet.Conn.TCP
+{
+    /// <summary>
+    /// Receives a single text message as a string.
+    /// </summary>
+    public delegate void OnReceivedMessageDelegate(string msg);
+}
