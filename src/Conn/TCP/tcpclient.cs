@@ -47,11 +47,6 @@ namespace PlatformNet.Conn.TCP
 
         public void Close()
         {
-            if (recvThread != null)
-            {
-                // Aborts the receive thread, which may be blocked inside Receive.
-                recvThread.Abort();
-            }
             if (socket != null)
             {
                 // Shutdown is only called on a socket that connected.
