@@ -1,5 +1,6 @@
 #!/usr/bin/env bash
-# Starts what the tests and the example talk to: mosquitto and rabbitmq-server (Debian's, real).
+# Starts what the tests and the example talk to: mosquitto and rabbitmq-server (Debian's, real) and
+# the stand-ins of this folder, each in the background with its log in stubs/logs.
 # Running it again is harmless: what already listens is left alone.
 set -e
 stubs="$(cd "$(dirname "$0")" && pwd)"
@@ -28,7 +29,18 @@ fi
 rabbitmqctl add_user admin public >/dev/null 2>&1 || true
 rabbitmqctl set_permissions -p / admin ".*" ".*" ".*" >/dev/null
 
-for port in 1883 5672; do
+# Builds and starts a stand-in of this folder unless its port already answers, then waits for it.
+start_stand_in() {
+    if ! listening "$2"; then
+        dotnet build "$stubs/$1" -c Release -o "$stubs/$1/bin/run" >"$logs/$1.build.log" 2>&1 \
+            || { cat "$logs/$1.build.log" >&2; exit 1; }
+        nohup dotnet "$stubs/$1/bin/run/$1.dll" >"$logs/$1.log" 2>&1 </dev/null &
+        for _ in $(seq 60); do listening "$2" && break; sleep 1; done
+    fi
+}
+start_stand_in Platform 8010
+
+for port in 1883 5672 8010; do
     listening "$port" || { echo "nothing listens on $port" >&2; exit 1; }
 done
 echo "stubs: all started"
