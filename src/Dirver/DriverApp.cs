@@ -650,9 +650,9 @@ namespace PlatformNet.Dirver
 
         private class LogData
         {
-            internal string time;
-            internal string uid;
-            internal object message;
+            public string time;
+            public string uid;
+            public object message;
         }
     }
 
