@@ -39,8 +39,9 @@ start_stand_in() {
     fi
 }
 start_stand_in Platform 8010
+start_stand_in SqlServer 1433
 
-for port in 1883 5672 8010; do
+for port in 1883 5672 8010 1433; do
     listening "$port" || { echo "nothing listens on $port" >&2; exit 1; }
 done
 echo "stubs: all started"
