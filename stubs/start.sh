@@ -21,9 +21,10 @@ if ! listening 1883; then
 fi
 
 if ! listening 5672; then
-    export RABBITMQ_PID_FILE="$logs/rabbitmq.pid"
+    # The broker runs as its own user, so its pid file goes where that user may write.
+    export RABBITMQ_PID_FILE="$(mktemp -u -t rabbitmq.XXXXXX.pid)"
     rabbitmq-server -detached >"$logs/rabbitmq.log" 2>&1 </dev/null
-    rabbitmqctl wait "$RABBITMQ_PID_FILE" >/dev/null
+    rabbitmqctl wait --timeout 120 "$RABBITMQ_PID_FILE" >/dev/null
 fi
 # The SDK's default rabbit credentials.
 rabbitmqctl add_user admin public >/dev/null 2>&1 || true
