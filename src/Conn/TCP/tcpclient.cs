@@ -25,10 +25,11 @@ namespace PlatformNet.Conn.TCP
 
         /// <summary>
         /// IPv4 only; the address must be a literal IP string, not a host name. A failed connect is
-        /// logged and leaves isConnecting false.
+        /// logged, closes the socket and leaves isConnecting false.
         /// </summary>
         public void ConnectTcpServer(string ip, int port)
         {
+            Close();
             socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             try
             {
@@ -41,6 +42,7 @@ namespace PlatformNet.Conn.TCP
             catch (Exception e)
             {
                 Logger.LogError(e.Message);
+                socket.Close();
             }
 
         }

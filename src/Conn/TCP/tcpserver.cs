@@ -32,7 +32,7 @@ namespace PlatformNet.Conn.TCP
                 ConnectedSockets = new List<Socket>();
                 RecvThread = new List<Thread>();
                 // Background accept loop. Each client gets its own background receive thread, and
-                // accepted sockets are never removed from the list.
+                // a client leaves the list when its receive loop ends.
                 new Thread(ListenConnect)
                 {
                     IsBackground = true
@@ -47,10 +47,14 @@ namespace PlatformNet.Conn.TCP
 
         public void Close()
         {
-            foreach (var item in ConnectedSockets)
+            socket.Close();
+            lock (ConnectedSockets)
             {
-                item.Shutdown(SocketShutdown.Both);
-                item.Close();
+                foreach (var item in ConnectedSockets)
+                {
+                    item.Shutdown(SocketShutdown.Both);
+                    item.Close();
+                }
             }
         }
 
@@ -58,7 +62,16 @@ namespace PlatformNet.Conn.TCP
         {
             while (true)
             {
-                Socket socketConn = socket.Accept();
+                Socket socketConn;
+                try
+                {
+                    socketConn = socket.Accept();
+                }
+                catch (Exception)
+                {
+                    // Close has closed the listening socket.
+                    break;
+                }
                 Logger.LogDebug("客户端连接成功");
 
                 Thread resvThread = new Thread(() =>
@@ -86,12 +99,19 @@ namespace PlatformNet.Conn.TCP
                         }
 
                     }
+                    lock (ConnectedSockets)
+                    {
+                        ConnectedSockets.Remove(socketConn);
+                    }
+                    socketConn.Close();
                 })
                 { IsBackground = true };
+                // Added before the receive thread starts, so that thread's removal comes after.
+                lock (ConnectedSockets)
+                {
+                    ConnectedSockets.Add(socketConn);
+                }
                 resvThread.Start();
-                // Other threads iterate this list in Close and SendMessage while Accept adds to
-                // it, without any lock.
-                ConnectedSockets.Add(socketConn);
                 RecvThread.Add(resvThread);
             }
         }
@@ -108,11 +128,14 @@ namespace PlatformNet.Conn.TCP
         public void SendMessage(string message)
         {
             byte[] buffer = Encoding.UTF8.GetBytes(message);
-            // Sends to every socket accepted so far; an exception from one socket stops the loop
-            // and reaches the caller.
-            foreach (Socket socket in ConnectedSockets)
+            // Sends to every connected socket; an exception from one socket stops the loop and
+            // reaches the caller.
+            lock (ConnectedSockets)
             {
-                socket.Send(buffer);
+                foreach (Socket socket in ConnectedSockets)
+                {
+                    socket.Send(buffer);
+                }
             }
         }
 
