@@ -36,6 +36,12 @@ namespace PlatformNet.Tests
             Assert.False(received.TryTake(out _, 1000));
             Assert.Null(await mqtt.PublishTopic("", "x"));
             mqtt.Close();
+
+            // A connect right after Close keeps its new client.
+            await mqtt.ConnectServer(prefix, "127.0.0.1", 1883, "admin", "public");
+            await Task.Delay(200);
+            Assert.NotNull(await mqtt.PublishTopic(prefix + "two", "d"));
+            mqtt.Close();
         }
     }
 }

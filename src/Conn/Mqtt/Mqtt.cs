@@ -29,8 +29,8 @@ namespace PlatformNet.Conn.Mqtt
     }
 
     /// <summary>
-    /// Wraps a single MQTTnet client. Each ConnectServer call replaces the previous client without
-    /// disconnecting it.
+    /// Wraps a single MQTTnet client. Each ConnectServer call disconnects the previous client and
+    /// replaces it.
     /// </summary>
     public class Mqtt
     {
@@ -55,6 +55,7 @@ namespace PlatformNet.Conn.Mqtt
         /// <returns></returns>
         public async Task<MqttClientAuthenticateResult> ConnectServer(string clientID, string ip, int? port, string username, string password)
         {
+            Close();
             var factory = new MqttFactory();
             // The handlers are attached before ConnectAsync so that no connected event or early
             // message is missed.
@@ -101,10 +102,12 @@ namespace PlatformNet.Conn.Mqtt
             if (mqttClient != null)
             {
                // Fire-and-forget: Close returns before the disconnect has finished, and any
-               // exception from DisconnectAsync is lost.
+               // exception from DisconnectAsync is lost. The client is taken now, so that a
+               // ConnectServer right after keeps its new one.
+               IMqttClient client = mqttClient;
                _ = Task.Run(async () =>
                 {
-                    await mqttClient.DisconnectAsync();
+                    await client.DisconnectAsync();
                 });
             }
         }
