@@ -120,20 +120,19 @@ namespace PlatformNet.Conn.WsProtocol
             }
             lock (locker)
             {
-                if (ws.ReadyState == WebSocketState.Open)
+                if (ws.ReadyState != WebSocketState.Open)
                 {
-                    try
-                    {
-                        ws.Send(bytes);
-                    }
-                    catch (Exception e)
-                    {
-                        Logger.LogError(e.Message);
-                    }
+                    // Reconnects and waits for it, so the message goes out on the new connection.
+                    ws.Close();
+                    ws.Connect();
                 }
-                else
+                try
                 {
-                    WsReConnect();
+                    ws.Send(bytes);
+                }
+                catch (Exception e)
+                {
+                    Logger.LogError(e.Message);
                 }
             }
         }
@@ -147,20 +146,19 @@ namespace PlatformNet.Conn.WsProtocol
             }
             lock (locker)
             {
-                if (ws.ReadyState == WebSocketState.Open)
+                if (ws.ReadyState != WebSocketState.Open)
                 {
-                    try
-                    {
-                        ws.Send(json);
-                    }
-                    catch (Exception e)
-                    {
-                        Logger.LogError(e.Message);
-                    }
+                    // Reconnects and waits for it, so the message goes out on the new connection.
+                    ws.Close();
+                    ws.Connect();
                 }
-                else
+                try
                 {
-                    WsReConnect();
+                    ws.Send(json);
+                }
+                catch (Exception e)
+                {
+                    Logger.LogError(e.Message);
                 }
             }
         }
