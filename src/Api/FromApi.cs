@@ -300,7 +300,7 @@ namespace PlatformNet.Api
     public class Client : IApi
     {
         /// <summary>
-        /// The protocol value is stored but never used, and host is always built with http.
+        /// http or https, the scheme of every request.
         /// </summary>
         private string protocol;
         private string host;
@@ -311,7 +311,7 @@ namespace PlatformNet.Api
         public Client(string protocol, string host, int port, string ak, string sk)
         {
             this.protocol = protocol;
-            this.host = string.Format("http://{0}:{1}", host, port);
+            this.host = string.Format("{0}://{1}:{2}", protocol, host, port);
             this.ak = ak;
             this.sk = sk;
             // The constructor makes a blocking HTTP call and throws if the token response cannot
@@ -364,32 +364,51 @@ namespace PlatformNet.Api
         }
 
         /// <summary>
-        /// All five verbs send the token fetched in the constructor. Nothing here fetches a new one
-        /// when it expires.
+        /// The token, fetched again once its expires time has passed. When that fetch fails the
+        /// old token is sent, and the call fails as it would have.
+        /// </summary>
+        private string CurrentToken()
+        {
+            if ((DateTime.Now - new DateTime(1970, 1, 1, 8, 0, 0)).TotalSeconds >= expires)
+            {
+                try
+                {
+                    FindToken();
+                }
+                catch (Exception ex)
+                {
+                    Logger.LogError(ex.Message);
+                }
+            }
+            return Token;
+        }
+
+        /// <summary>
+        /// All five verbs send the current token.
         /// </summary>
         public string Get(string url)
         {
-            return HttpClient.CommHttpRequest(url, Token, "GET");
+            return HttpClient.CommHttpRequest(url, CurrentToken(), "GET");
         }
 
         public string Post(string url, string data)
         {
-            return HttpClient.CommHttpRequest(url, Token, "POST", data);
+            return HttpClient.CommHttpRequest(url, CurrentToken(), "POST", data);
         }
 
         public string Delete(string url)
         {
-            return HttpClient.CommHttpRequest(url, Token, "DELETE");
+            return HttpClient.CommHttpRequest(url, CurrentToken(), "DELETE");
         }
 
         public string Put(string url, string data)
         {
-            return HttpClient.CommHttpRequest(url, Token, "PUT", data);
+            return HttpClient.CommHttpRequest(url, CurrentToken(), "PUT", data);
         }
 
         public string Patch(string url, string data)
         {
-            return HttpClient.CommHttpRequest(url, Token, "PATCH", data);
+            return HttpClient.CommHttpRequest(url, CurrentToken(), "PATCH", data);
         }
 
         public string FindModelQuery(string query)

@@ -44,7 +44,8 @@ app.MapGet("/core/auth/token", (HttpRequest request) =>
     }
     string token = Guid.NewGuid().ToString("N");
     tokens[token] = true;
-    return Results.Json(new { token, expires = 7200 });
+    // The lifetime, two hours, in nanoseconds.
+    return Results.Json(new { token, expires = 7200L * 1000000000 });
 });
 
 app.MapGet("/driver/driver/{driverId}/{serviceId}/config", () =>

@@ -5,6 +5,7 @@ using PlatformNet.Data;
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -69,6 +70,22 @@ namespace PlatformNet.Tests
         {
             string file = Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/Platform/driver-config.json");
             Assert.Equal(File.ReadAllBytes(file), client.DriverConfig("test-driver", "service-1"));
+        }
+
+        [Fact]
+        public void ExpiredTokenIsFetchedAgain()
+        {
+            // A token past its expiry time, which the platform no longer takes.
+            typeof(Client).GetField("expires", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(client, 0L);
+            typeof(Client).GetField("Token", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(client, "expired");
+            Assert.NotNull(JObject.Parse(client.SaveModel("{\"name\":\"valve\"}"))["id"]);
+        }
+
+        [Fact]
+        public void HttpsIsNotSentAsPlainHttp()
+        {
+            // The stand-in speaks plain HTTP only.
+            Assert.ThrowsAny<Exception>(() => new Client("https", "127.0.0.1", 8010, "test-ak", "test-sk"));
         }
 
         [Fact]
