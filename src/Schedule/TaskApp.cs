@@ -1,5 +1,6 @@
 using PlatformNet.Tools;
 using PlatformNet.Tools.TaskSchedule;
+using System;
 
 namespace PlatformNet.Schedule
 {
@@ -26,9 +27,11 @@ namespace PlatformNet.Schedule
 
         public void Stop()
         {
-            // The scheduler is shut down before the task's Stop runs.
+            // The scheduler is shut down before the task's Stop runs; a task that was never
+            // started is not stopped. After Stop the finalizer does not run it again.
+            GC.SuppressFinalize(this);
             GetQuartz().Uninit();
-            task.Stop(this);
+            task?.Stop(this);
         }
 
         public void Start(ITask task)

@@ -25,13 +25,13 @@ namespace PlatformNet.Service
             try
             {
                 // The service starts before the HTTP listener; if it throws, the error is logged
-                // and the listener is never started.
+                // and passed on, and the listener is never started.
                 service.Start(this);
             }
             catch (Exception e)
             {
                 Logger.LogError(e.Message);
-                return;
+                throw;
             }
             httpThread = new Thread(new ThreadStart(() =>
             {
@@ -58,7 +58,7 @@ namespace PlatformNet.Service
 
         ~ServiceApp()
         {
-            service.Stop(this);
+            service?.Stop(this);
         }
 
         private void Init()

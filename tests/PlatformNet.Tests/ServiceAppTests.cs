@@ -1,6 +1,8 @@
 using PlatformNet.Service;
+using System;
 using System.Net;
 using System.Net.Http;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -27,6 +29,20 @@ namespace PlatformNet.Tests
             public void Stop(IServiceApp app)
             {
             }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void CreateUnstarted()
+        {
+            new ServiceApp();
+        }
+
+        [Fact]
+        public void CollectingAnUnstartedAppLeavesTheProcessRunning()
+        {
+            CreateUnstarted();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
         }
 
         [Fact]

@@ -1,6 +1,8 @@
 using PlatformNet.Schedule;
 using PlatformNet.Tools;
 using Quartz;
+using System;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -48,6 +50,20 @@ namespace PlatformNet.Tests
             int seen = runs;
             Thread.Sleep(1500);
             Assert.Equal(seen, runs);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void CreateUnstarted()
+        {
+            new TaskApp();
+        }
+
+        [Fact]
+        public void CollectingAnUnstartedAppLeavesTheProcessRunning()
+        {
+            CreateUnstarted();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
         }
 
         [Fact]
