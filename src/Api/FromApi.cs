@@ -832,13 +832,13 @@ namespace PlatformNet.Api
 
         public byte[] DriverConfig(string driverId, string serviceId)
         {
-            byte[] config = new byte[] { };
+            byte[] config = null;
             // Unlike the other calls, this one sends no token and waits up to 60000 ms.
             string get = HttpClient.CommHttpRequest(host + "/driver/driver/" + driverId + "/" + serviceId + "/config", null, "GET", null, 60000);
             if (!string.IsNullOrEmpty(get))
             {
                 // The response text is returned as UTF-8 bytes. An empty or failed response gives
-                // an empty array, never null.
+                // null, as the callers check.
                 config = System.Text.Encoding.UTF8.GetBytes(get);
             }
 

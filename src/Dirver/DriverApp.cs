@@ -167,7 +167,7 @@ namespace PlatformNet.Dirver
             int timeConnect = 0;
             int timeOut = 10;
             string url = string.Format("ws://{0}:{1}/driver/ws?driverId={2}&driverName={3}&serviceId={4}&distributed={5}",
-                host, port, driverId, driverName, serviceId, distributed);
+                host, port, Uri.EscapeDataString(driverId), Uri.EscapeDataString(driverName), serviceId, distributed);
             Console.WriteLine(url);
             ws = new WebSocketClient();
             ws.OnOpenHandler = (sender) =>
@@ -379,7 +379,10 @@ namespace PlatformNet.Dirver
                     try
                     {
                         config = client.DriverConfig(driverId, serviceId);
-                        break;
+                        if (config != null)
+                        {
+                            break;
+                        }
                     }
                     catch (Exception e)
                     {
@@ -493,10 +496,11 @@ namespace PlatformNet.Dirver
             {
                 // MQTT publishes at QoS 0 with no delivery guarantee; the Rabbit path above
                 // reports success without checking its send.
+                // A null result means MQTT is not connected.
                 MqttClientPublishResult result = await mqtt.PublishTopic("data/" + point.uid, payload, QualityOfServiceLevel.AtMostOnce);
-                if (result.ReasonCode != 0)
+                if (result == null || result.ReasonCode != 0)
                 {
-                    return new CommResult(false, result.ReasonString);
+                    return new CommResult(false, result?.ReasonString);
                 }
             }
 
@@ -611,7 +615,8 @@ namespace PlatformNet.Dirver
         private async void Send(string topic, string payload)
         {
             MqttClientPublishResult result = await mqtt.PublishTopic(topic, payload, QualityOfServiceLevel.AtMostOnce);
-            if (result.ReasonCode != 0)
+            // PublishTopic has logged why a null result came.
+            if (result != null && result.ReasonCode != 0)
             {
                 Logger.LogError(result.ReasonString);
             }

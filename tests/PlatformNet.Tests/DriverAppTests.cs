@@ -196,6 +196,18 @@ namespace PlatformNet.Tests
         }
 
         [Fact]
+        public async Task PointsAndLogsFailQuietlyWhileMqttIsDown()
+        {
+            StartApp(new TestHandler());
+            app.mqtt.Close();
+            Assert.True(TestSupport.WaitUntil(() => app.mqtt.PublishTopic("test/" + uid, "x").Result == null));
+
+            Point point = new Point { uid = uid, modelId = "m", nodeId = "n", fields = new[] { new Field { tag = new Tag { id = "t" }, value = 1 } } };
+            Assert.False((await app.WritePoints(point)).Status);
+            app.LogInfo(uid, "lost");
+        }
+
+        [Fact]
         public async Task PointsGoToRabbitWhenSendMethodIsRabbit()
         {
             string original = File.ReadAllText("./etc/config.xml");
